@@ -15,4 +15,6 @@ public enum CleanupFailureReason
     Exited,
     /// <summary>Anything else.</summary>
     Other,
+    /// <summary>It could be opened for termination but did not close; counted as Other.</summary>
+    Responded,
 }

@@ -360,19 +360,19 @@ public sealed class SqliteHistoryStore : IDisposable
             reader.IsDBNull(ordinal) ? null : reader.GetInt64(ordinal);
 
         return new SystemMemorySnapshot(
-            timestamp: DateTimeOffset.FromUnixTimeMilliseconds(r.GetInt64(0)).ToOffset(_localOffset),
-            totalBytes: r.GetInt64(2),
-            availableBytes: r.GetInt64(3),
-            usedPercent: r.GetDouble(4),
-            commitBytes: GetNullableInt64(r, 5),
-            commitLimitBytes: GetNullableInt64(r, 6),
-            standbyBytes: GetNullableInt64(r, 7),
-            modifiedBytes: GetNullableInt64(r, 8),
-            freeZeroBytes: GetNullableInt64(r, 9),
-            systemCacheBytes: GetNullableInt64(r, 10),
-            kernelPagedBytes: r.GetInt64(11),
-            kernelNonPagedBytes: r.GetInt64(12),
-            isMinuteAverage: r.GetInt32(1) != 0
+            Timestamp: DateTimeOffset.FromUnixTimeMilliseconds(r.GetInt64(0)).ToOffset(_localOffset),
+            TotalBytes: r.GetInt64(2),
+            AvailableBytes: r.GetInt64(3),
+            UsedPercent: r.GetDouble(4),
+            CommitBytes: GetNullableInt64(r, 5),
+            CommitLimitBytes: GetNullableInt64(r, 6),
+            StandbyBytes: GetNullableInt64(r, 7),
+            ModifiedBytes: GetNullableInt64(r, 8),
+            FreeZeroBytes: GetNullableInt64(r, 9),
+            SystemCacheBytes: GetNullableInt64(r, 10),
+            KernelPagedBytes: r.GetInt64(11),
+            KernelNonPagedBytes: r.GetInt64(12),
+            IsMinuteAverage: r.GetInt32(1) != 0
         );
     }
 
