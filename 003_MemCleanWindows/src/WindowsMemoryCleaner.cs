@@ -67,7 +67,7 @@ public sealed class WindowsMemoryCleaner(WindowsMemoryMonitor monitor)
         int? foregroundPidOverride = null,
         Func<int, bool>? trimExecutorOverride = null)
     {
-        var running = processSnapshotOverride ?? _monitor.CaptureProcessInstances(includePrivileged: false);
+        var running = processSnapshotOverride ?? _monitor.CaptureProcessInstances(resolveDescriptions: false);
         var map = new Dictionary<int, ProcessInstanceMetric>(running.Count);
         // If the snapshot holds a pid twice, the later entry wins.
         foreach (var p in running) map[p.Pid] = p;
