@@ -490,7 +490,7 @@ public sealed partial class MainViewModel : ObservableObject, IDisposable
 
         // Ten recent cleanups are passed so the evaluator can apply the cooldown against the most
         // recent automatic run.
-        var cleanupHistory = _historyStore.GetCleanups(take: 10);
+        var cleanupHistory = _historyStore.GetCleanups(limit: 10);
         var status = RuleEvaluator.Evaluate(_settings.Rule, _recentSamplesBuffer, cleanupHistory, now);
         AutoCleanStatusText = status.StatusText ?? string.Empty;
     }
@@ -671,7 +671,7 @@ public sealed partial class MainViewModel : ObservableObject, IDisposable
         {
             // A single fresh enumeration serves both the minute record and the UI refresh, so both
             // see the same snapshot.
-            var rawGroups = _monitor.CaptureProcessGroups(snap.Timestamp, forceFresh: true);
+            var rawGroups = _monitor.CaptureProcessGroups(snap.Timestamp);
             _latestRawProcessGroups = rawGroups;
 
             if (shouldPersistMinute)
@@ -770,7 +770,7 @@ public sealed partial class MainViewModel : ObservableObject, IDisposable
             return;
         }
 
-        var cleanupHistory = _historyStore.GetCleanups(take: 10);
+        var cleanupHistory = _historyStore.GetCleanups(limit: 10);
         var status = RuleEvaluator.Evaluate(_settings.Rule, _recentSamplesBuffer, cleanupHistory, latestSnap.Timestamp);
         AutoCleanStatusText = status.StatusText ?? string.Empty;
 
@@ -894,7 +894,7 @@ public sealed partial class MainViewModel : ObservableObject, IDisposable
         var systemHistory = _historyStore.GetSystemSamples(now - HistoryWindowDuration, now);
         HistoryChartSamples = systemHistory.Select(s => new MemorySamplePoint(s.Timestamp, s.TotalBytes, s.AvailableBytes, s.UsedPercent)).ToList();
 
-        var cleanups = _historyStore.GetCleanups(take: 200);
+        var cleanups = _historyStore.GetCleanups(limit: 200);
         CleanupHistoryRows.Clear();
         foreach (var c in cleanups)
         {
@@ -1033,17 +1033,7 @@ public sealed partial class MainViewModel : ObservableObject, IDisposable
             SampleSystemAndMaybeProcesses(forceProcessRefresh: SelectedTabIndex == 1);
             RefreshHistoryTab();
 
-            var total = record.TotalBytes > 0 ? record.TotalBytes : _latestTotalBytes;
-            var beforePct = SystemMemorySnapshot.ComputeUsedPercent(total, record.BeforeAvailableBytes);
-            var afterPct = SystemMemorySnapshot.ComputeUsedPercent(total, record.AfterAvailableBytes);
-            var moved = CapacityFormatter.FormatCleanupSummary(
-                record.FreedBytes,
-                total,
-                beforePct,
-                afterPct,
-                GetPurgedStandbyBytes(record),
-                record.BeforeAvailableBytes,
-                record.AvailableAfter90sBytes);
+            var moved = FormatCleanupMovedSummary(record, _latestTotalBytes);
             StatusMessage = UiText.FormatStatusCleanupCompleted(moved, record.Targets, record.Failed, record.FailureBreakdown);
             if (string.Equals(trigger, "auto", StringComparison.OrdinalIgnoreCase))
             {
@@ -1059,6 +1049,25 @@ public sealed partial class MainViewModel : ObservableObject, IDisposable
             IsCleaningBusy = false;
             CleanButtonText = "지금 정리";
         }
+    }
+
+    /// <summary>
+    /// How available memory moved in one cleanup, as the status line and the auto-clean balloon
+    /// word it; a record without a total uses <paramref name="fallbackTotalBytes"/>.
+    /// </summary>
+    public static string FormatCleanupMovedSummary(CleanupRecord record, long fallbackTotalBytes)
+    {
+        var total = record.TotalBytes > 0 ? record.TotalBytes : fallbackTotalBytes;
+        var beforePct = SystemMemorySnapshot.ComputeUsedPercent(total, record.BeforeAvailableBytes);
+        var afterPct = SystemMemorySnapshot.ComputeUsedPercent(total, record.AfterAvailableBytes);
+        return CapacityFormatter.FormatCleanupSummary(
+            record.FreedBytes,
+            total,
+            beforePct,
+            afterPct,
+            GetPurgedStandbyBytes(record),
+            record.BeforeAvailableBytes,
+            record.AvailableAfter90sBytes);
     }
 
     private void CancelPendingAfter90sMeasurement()
@@ -1162,7 +1171,7 @@ public sealed partial class MainViewModel : ObservableObject, IDisposable
         var trimResult = _cleaner.TrimSpecificPids(row.Pids, _settings.ExcludedExes);
         // The list is re-enumerated right away so the rows show memory after the trim, without
         // waiting for the next tick.
-        _latestRawProcessGroups = _monitor.CaptureProcessGroups(forceFresh: true);
+        _latestRawProcessGroups = _monitor.CaptureProcessGroups();
         RebuildFilteredProcessRows();
         StatusMessage = UiText.FormatSingleTrimDone(row.Name, trimResult.Targets, trimResult.Failed);
     }
@@ -1192,13 +1201,13 @@ public sealed partial class MainViewModel : ObservableObject, IDisposable
         // group's instances actually ended.
         foreach (var pid in row.Pids)
         {
-            if (await WindowsMemoryCleaner.TryCloseSingleProcessAsync(pid, forceSkipDirtyCheck: false))
+            if (await WindowsMemoryCleaner.TryCloseSingleProcessAsync(pid, allowForceKill: false))
             {
                 closed++;
             }
         }
 
-        _latestRawProcessGroups = _monitor.CaptureProcessGroups(forceFresh: true);
+        _latestRawProcessGroups = _monitor.CaptureProcessGroups();
         RebuildFilteredProcessRows();
         // row.Pids comes from the snapshot taken when the row was built, so the total reflects
         // instances at that moment.
@@ -1304,9 +1313,9 @@ public sealed partial class MainViewModel : ObservableObject, IDisposable
         var sys = _monitor.CaptureSystemSnapshot();
         _detailSystemSamples.Add(sys);
 
-        // A cached enumeration is allowed here because this runs every second. Ticks where the
-        // process is gone add a system sample but no process sample.
-        var matching = _monitor.CaptureProcessGroups(sys.Timestamp, forceFresh: false)
+        // The processes are enumerated afresh every second. Ticks where the process is gone add a
+        // system sample but no process sample.
+        var matching = _monitor.CaptureProcessGroups(sys.Timestamp)
             .FirstOrDefault(g => string.Equals(g.Key, _detailTargetKey, StringComparison.OrdinalIgnoreCase));
         if (matching is not null)
         {
@@ -1343,8 +1352,8 @@ public sealed partial class MainViewModel : ObservableObject, IDisposable
         var targetLabel = _detailTargetKey ?? "unknown";
         var deviceInfo = WindowsMemoryMonitor.GetDeviceAndOsInfo();
         var profile = ProfileSerializer.BuildWindowsProfile(
-            device: deviceInfo.Model,
-            os: deviceInfo.OsText,
+            deviceModel: deviceInfo.device,
+            osDescription: deviceInfo.os,
             totalBytes: _latestTotalBytes,
             createdAt: now,
             intervalSec: 1,
@@ -1352,9 +1361,9 @@ public sealed partial class MainViewModel : ObservableObject, IDisposable
             processSamples: _detailProcessSamples,
             cleanups: Array.Empty<CleanupRecord>(),
             bootTime: LeakDetector.GetCurrentBootTime(now),
-            app: "0.6.0",
-            kind: "detail",
-            label: targetLabel);
+            appVersion: "0.6.0",
+            mode: "detail",
+            detailTargetKey: targetLabel);
 
         var suggestedFileName = ProfileSerializer.BuildDetailFileName(targetLabel, now);
         var suggestedPath = ProfileSerializer.ResolveNonCollidingFilePath(_dataDirectory, suggestedFileName);
@@ -1671,8 +1680,8 @@ public sealed partial class MainViewModel : ObservableObject, IDisposable
             var totalBytes = samples.Count > 0 ? samples[^1].TotalBytes : _latestTotalBytes;
             var intervalSec = EstimateIntervalSeconds(samples);
             var profile = ProfileSerializer.BuildWindowsProfile(
-                device: deviceInfo.Model,
-                os: deviceInfo.OsText,
+                deviceModel: deviceInfo.device,
+                osDescription: deviceInfo.os,
                 totalBytes: totalBytes,
                 createdAt: now,
                 intervalSec: intervalSec,
@@ -1680,9 +1689,9 @@ public sealed partial class MainViewModel : ObservableObject, IDisposable
                 processSamples: processSamples,
                 cleanups: cleanups,
                 bootTime: LeakDetector.GetCurrentBootTime(now),
-                app: "0.6.0",
-                kind: "full",
-                label: null);
+                appVersion: "0.6.0",
+                mode: "full",
+                detailTargetKey: null);
             ProfileSerializer.SaveJsonToFile(profile, jsonPath);
         }
 
@@ -1855,7 +1864,7 @@ public sealed partial class MainViewModel : ObservableObject, IDisposable
     {
         if (value == 1)
         {
-            _latestRawProcessGroups = _monitor.CaptureProcessGroups(forceFresh: true);
+            _latestRawProcessGroups = _monitor.CaptureProcessGroups();
             RebuildFilteredProcessRows();
         }
         else if (value == 2)
