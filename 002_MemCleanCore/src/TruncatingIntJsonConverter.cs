@@ -21,8 +21,9 @@ public sealed class TruncatingIntJsonConverter : JsonConverter<int>
             return whole;
         }
 
-        var truncated = Math.Truncate(reader.GetDouble());
-        if (truncated < int.MinValue || truncated > int.MaxValue)
+        // TryGetDouble fails on a number beyond double's range.
+        var truncated = reader.TryGetDouble(out var number) ? Math.Truncate(number) : double.NaN;
+        if (!(truncated >= int.MinValue && truncated <= int.MaxValue))
         {
             throw new JsonException("The number does not fit in an int.");
         }

@@ -47,6 +47,7 @@ public sealed class ProfileSerializerTests
     [InlineData("""{"format":"memclean-profile","version":2}""", "UnsupportedVersion")]
     [InlineData("""{"format":"memclean-profile","version":1,"samples":{}}""", "InvalidJson")]
     [InlineData("""{"format":"memclean-profile",""", "InvalidJson")]
+    [InlineData("""{"format":"memclean-profile","version":1,"cleanups":[{"failureBreakdown":{"other":"2"}}]}""", "InvalidJson")]
     public void TryParseProfile_NamesEachKindOfBadFile(string json, string errorCode)
     {
         var result = ProfileSerializer.TryParseProfile(json);
