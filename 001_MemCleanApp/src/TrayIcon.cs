@@ -40,7 +40,6 @@ public sealed class TrayIcon : IDisposable
 
         _notifyIcon = new NotifyIcon { ContextMenuStrip = menu, Text = UiText.TrayStatusMeasuring };
         _notifyIcon.DoubleClick += (_, _) => open();
-        UpdateBadge(0, UiText.TrayStatusMeasuring);
     }
 
     public bool Visible

@@ -1823,15 +1823,7 @@ public sealed partial class MainViewModel : ObservableObject, IDisposable
         {
             // The exit event name is built from the data directory hash, so only the tray instance
             // using this same data folder is signalled to quit.
-            var dataDirHash = TrayHostLoop.ComputeDataDirHash(_dataDirectory);
-            var exitEventName = $"Local\\MemClean_Exit_{dataDirHash}";
-            if (EventWaitHandle.TryOpenExisting(exitEventName, out var exitEvent))
-            {
-                using (exitEvent)
-                {
-                    exitEvent.Set();
-                }
-            }
+            TrayHostLoop.SignalExit(_dataDirectory);
 
             // This instance shuts down only after the elevated process was started. If the
             // elevation prompt is refused, this instance stays running.
