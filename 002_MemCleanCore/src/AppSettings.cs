@@ -32,16 +32,16 @@ public sealed class AutoCleanRule
     /// </summary>
     [JsonConverter(typeof(TruncatingIntJsonConverter))]
     [JsonPropertyName("usedPercentAtLeast")]
-    public int UsedPercentAtLeast { get; set; }
+    public int UsedPercentAtLeast { get; set; } = 85;
 
     [JsonPropertyName("forMinutes")]
-    public int ForMinutes { get; set; }
+    public int ForMinutes { get; set; } = 2;
 
     [JsonPropertyName("cooldownMinutes")]
-    public int CooldownMinutes { get; set; }
+    public int CooldownMinutes { get; set; } = 10;
 
     [JsonPropertyName("actions")]
-    public List<string> Actions { get; set; } = [];
+    public List<string> Actions { get; set; } = ["trimWorkingSets"];
 }
 
 public sealed class AppSettings

@@ -33,6 +33,9 @@ public sealed class SettingsStoreTests
         var settings = store.Load();
 
         Assert.False(settings.Rule.Enabled);
-        Assert.Equal(0, settings.Rule.UsedPercentAtLeast);
+        Assert.Equal(85, settings.Rule.UsedPercentAtLeast);
+        Assert.Equal(2, settings.Rule.ForMinutes);
+        Assert.Equal(10, settings.Rule.CooldownMinutes);
+        Assert.Equal(["trimWorkingSets"], settings.Rule.Actions);
     }
 }
