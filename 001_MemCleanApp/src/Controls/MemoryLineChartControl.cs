@@ -236,8 +236,9 @@ public sealed class MemoryLineChartControl : FrameworkElement
                 LabelBrush,
                 pixelsPerDip);
 
-            // Clamps so the first and last time labels do not overhang the plot edges.
-            double horizontalOffset = Math.Clamp(x - label.Width / 2, plotRect.Left, plotRect.Right - label.Width);
+            // Clamps so the first and last time labels do not overhang the plot edges; a plot
+            // narrower than the label keeps it at the left edge.
+            double horizontalOffset = Math.Max(plotRect.Left, Math.Min(x - label.Width / 2, plotRect.Right - label.Width));
             dc.DrawText(label, new Point(horizontalOffset, plotRect.Bottom + 5));
         }
 
