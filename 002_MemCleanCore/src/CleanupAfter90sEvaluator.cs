@@ -26,11 +26,11 @@ public static class CleanupAfter90sEvaluator
         DateTimeOffset measuredAt,
         long measuredAvailableBytes)
     {
-        // A reading taken before the actions finished gives a negative elapsed time and is
-        // rejected along with late ones.
+        // A reading taken before the 90 s target (or before the actions finished) is rejected
+        // along with late ones.
         var elapsed = measuredAt - actionsFinishedAt;
-        // Both ends are inclusive: exactly 0 s or exactly 105 s after finish is accepted.
-        if (elapsed < TimeSpan.Zero || elapsed > MaxElapsedFromFinish) {
+        // Both ends are inclusive: exactly 90 s or exactly 105 s after finish is accepted.
+        if (elapsed < TargetDelay || elapsed > MaxElapsedFromFinish) {
             return null;
         }
 

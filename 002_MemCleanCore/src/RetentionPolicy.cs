@@ -15,12 +15,12 @@ public static class RetentionPolicy
         => timestamp.ToUnixTimeMilliseconds() / 60_000L * 60_000L;
 
     /// <summary>
-    /// Keeps raw samples from the last 24 hours, folds older raw samples into one average per
-    /// minute, and drops anything older than 30 days. The result is sorted by timestamp.
+    /// Keeps raw samples from the minute 24 hours ago onward, folds older raw samples into one
+    /// average per minute, and drops anything older than 30 days. The result is sorted by timestamp.
     /// </summary>
     public static IReadOnlyList<SystemMemorySnapshot> CompactSystemSamples(IEnumerable<SystemMemorySnapshot> samples, DateTimeOffset now, TimeSpan offset)
     {
-        var rawCutoff = now - RawSampleRetention;
+        var rawCutoff = DateTimeOffset.FromUnixTimeMilliseconds(FloorToMinuteUnixMs(now - RawSampleRetention));
         var minuteCutoff = now - MinuteAverageRetention;
         var output = new List<SystemMemorySnapshot>();
         var oldMinuteRaw = new Dictionary<long, List<SystemMemorySnapshot>>();

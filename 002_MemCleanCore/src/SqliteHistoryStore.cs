@@ -491,7 +491,8 @@ public sealed class SqliteHistoryStore : IDisposable
 
     public void ApplyRetention(DateTimeOffset now)
     {
-        var cutoffRawMs = (now - RetentionPolicy.RawSampleRetention).ToUnixTimeMilliseconds();
+        // The raw cutoff falls on a minute boundary, so each folded minute has all its raw samples.
+        var cutoffRawMs = RetentionPolicy.FloorToMinuteUnixMs(now - RetentionPolicy.RawSampleRetention);
         var cutoffProcessMs = (now - RetentionPolicy.ProcessSampleRetention).ToUnixTimeMilliseconds();
         var cutoffAvgMs = (now - RetentionPolicy.MinuteAverageRetention).ToUnixTimeMilliseconds();
         var cutoffCleanupMs = (now - RetentionPolicy.CleanupRetention).ToUnixTimeMilliseconds();

@@ -557,7 +557,7 @@ public static class UiText
     }
 
     /// <summary>「정리 못 한 것」안의 항목별 풀이 — Core 의
-    /// <see cref="CleanupFailureBreakdown"/> 네 묶음(시스템 보호 · 관리자 권한 필요 · 이미 끝남 · 그 밖)에 맞춰 한 줄씩</summary>
+    /// <see cref="CleanupFailureBreakdown"/> 묶음(시스템 보호 · 관리자 권한 필요 · 권한 없음 · 이미 끝남 · 그 밖)에 맞춰 한 줄씩</summary>
     public static string BuildFailedReasonsTooltip(CleanupFailureBreakdown? breakdown)
     {
         // breakdown 이 없을 때(예전에 기록된 데이터 등)는 네 가지를 모두 적어 둔다
@@ -573,6 +573,7 @@ public static class UiText
 
         if (breakdown.ProtectedSystem is > 0) lines.Add("• " + FailReasonProtectedSystem + ": " + TipProtectedSystem);
         if (breakdown.NeedsAdmin is > 0) lines.Add("• " + FailReasonNeedsAdmin + ": " + TipNeedsAdmin);
+        if (breakdown.AccessDenied is > 0) lines.Add("• " + FailReasonAccessDenied + ": " + TipAccessDenied);
         if (breakdown.Exited is > 0) lines.Add("• " + FailReasonExited + ": " + TipExited);
         if (breakdown.Other is > 0) lines.Add("• " + FailReasonOther + ": " + TipOtherError);
         // 분류된 수가 하나도 없는 드문 경우(줄 맨 앞 안내만 있는 상태)는 네 묶음을 모두 적어 둔다

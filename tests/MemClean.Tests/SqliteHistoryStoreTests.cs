@@ -59,7 +59,9 @@ public sealed class SqliteHistoryStoreTests : IDisposable
             Now, CleanupTriggers.Manual, ["trimWorkingSets", "purgeStandby"], 4L << 30, 5L << 30, 1L << 30,
             40, 5, "note", 16L << 30, breakdown, extra));
 
-        _store.UpdateCleanupAfter90s(id, 6L << 30);
+        // A reading taken 3 s after the actions is not the 90 s value; one at 90 s is.
+        Assert.Null(CleanupAfter90sEvaluator.ResolveAvailableAfter90s(Now, Now.AddSeconds(3), 5L << 30));
+        _store.UpdateCleanupAfter90s(id, CleanupAfter90sEvaluator.ResolveAvailableAfter90s(Now, Now.AddSeconds(90), 6L << 30));
         var latest = Assert.Single(_store.GetCleanups(limit: 1));
 
         Assert.Equal(id, latest.Id);

@@ -1107,12 +1107,14 @@ public sealed partial class MainViewModel : ObservableObject, IDisposable
             {
                 // The delay is measured from when the actions finished, not from now. Time already
                 // spent inserting and resampling is subtracted, and an overdue target means no
-                // wait.
+                // wait. A timer that wakes a few milliseconds early waits again, since the
+                // evaluator rejects readings before the target.
                 var target = actionsFinishedAt + CleanupAfter90sEvaluator.TargetDelay;
                 var wait = target - DateTimeOffset.Now;
-                if (wait > TimeSpan.Zero)
+                while (wait > TimeSpan.Zero)
                 {
                     await Task.Delay(wait, token);
+                    wait = target - DateTimeOffset.Now;
                 }
 
                 if (token.IsCancellationRequested)
