@@ -487,7 +487,7 @@ public sealed class WindowsMemoryCleaner(WindowsMemoryMonitor monitor)
 
             return (proc.HasExited, false);
         }
-        catch
+        catch (Exception ex) when (ex is not OperationCanceledException)
         {
             return (false, false);
         }
