@@ -41,7 +41,7 @@ public sealed class AutoCleanRule
     public int CooldownMinutes { get; set; } = 10;
 
     [JsonPropertyName("actions")]
-    public List<string> Actions { get; set; } = ["trimWorkingSets"];
+    public List<string> Actions { get; set; } = [CleanupActionNames.TrimWorkingSets];
 }
 
 public sealed class AppSettings

@@ -22,11 +22,11 @@ public static class ProfileDisplayFormatter
     /// <summary>기록된 정리 동작 코드를 사용자에게 보여 줄 문구로.</summary>
     public static string TranslateCleanupAction(string code) => code switch
     {
-        "trimWorkingSets" => "안 쓰는 메모리 내려놓기 (작업 집합 비우기)",
-        "purgeStandby" => "재사용 캐시 비우기 (대기 목록)",
-        "flushModified" => "디스크 쓰기 대기분 쓰기",
-        "closeApps" => "고른 앱 닫기",
-        "forceCloseApps" => "고른 앱 닫기 (강제로 끄기)",
+        CleanupActionNames.TrimWorkingSets => "안 쓰는 메모리 내려놓기 (작업 집합 비우기)",
+        CleanupActionNames.PurgeStandby => "재사용 캐시 비우기 (대기 목록)",
+        CleanupActionNames.FlushModified => "디스크 쓰기 대기분 쓰기",
+        CleanupActionNames.CloseApps => "고른 앱 닫기",
+        CleanupActionNames.ForceCloseApps => "고른 앱 닫기 (강제로 끄기)",
         "killBackground" => "뒤에 있는 앱 끄기",
         "shizukuKill" => "뒤에 있는 앱 끄기 (고급 모드)",
         "shizukuForceStop" => "뒤에 있는 앱 강제로 끄기 (고급 모드)",

@@ -118,7 +118,7 @@ public static class ProfileSerializer
         IReadOnlyList<ProcessGroupSnapshot> processSamples,
         IReadOnlyList<CleanupRecord> cleanups,
         DateTimeOffset bootTime,
-        string appVersion = "0.6.0",
+        string appVersion = MemCleanProfileDocument.CurrentWindowsAppVersion,
         string mode = "full",
         string? detailTargetKey = null)
     {
@@ -461,7 +461,7 @@ public static class ProfileSerializer
         foreach (var s in samples.OrderBy(static x => x.Timestamp))
         {
             // The timestamp keeps its own offset, for example 2024-01-01T09:30:00+09:00.
-            var t = s.Timestamp.ToString("yyyy-MM-dd'T'HH:mm:sszzz", CultureInfo.InvariantCulture);
+            var t = s.Timestamp.ToString(IsoDateTimeOffsetConverter.IsoFormat, CultureInfo.InvariantCulture);
             var pct = CapacityFormatter.TruncateUsagePercent(s.UsedPercent);
             // With the invariant culture the percentage always uses a dot and one decimal place,
             // for example 73.4, so commas in other cultures cannot split a column.

@@ -11,7 +11,7 @@ public sealed class MemCleanProfileDocument
     public const string CurrentWindowsAppVersion = "0.6.0";
 
     [JsonPropertyName("format")]
-    public string Format { get; set; } = "memclean-profile";
+    public string Format { get; set; } = ProfileSerializer.ExpectedFormat;
 
     [JsonPropertyName("version")]
     public int Version { get; set; } = 1;
@@ -218,7 +218,7 @@ public sealed class ProfileCleanupEntry
     public DateTimeOffset Timestamp { get; set; }
 
     [JsonPropertyName("trigger")]
-    public string Trigger { get; set; } = "manual";
+    public string Trigger { get; set; } = CleanupTriggers.Manual;
 
     [JsonPropertyName("actions")]
     public List<string> Actions { get; set; } = new();

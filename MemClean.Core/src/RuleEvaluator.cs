@@ -109,7 +109,7 @@ public static class RuleEvaluator
         {
             var recent = cleanups.OrderBy(c => c.Timestamp).ToList();
             var last3 = recent.GetRange(recent.Count - LowEffectConsecutiveAutoCount, LowEffectConsecutiveAutoCount);
-            var allAuto = last3.All(c => string.Equals(c.Trigger, "auto", StringComparison.OrdinalIgnoreCase));
+            var allAuto = last3.All(c => string.Equals(c.Trigger, CleanupTriggers.Auto, StringComparison.OrdinalIgnoreCase));
             // Each freed amount must be under 0.5% of total memory of the newest sample; e.g. with
             // 16 GiB, under about 82 MiB.
             var allBelow200 = last3.All(c => (Int128)c.FreedBytes * 200 < latestSample.TotalBytes);

@@ -38,7 +38,7 @@ public sealed class SettingsStore
             // Nulls from partial or hand-edited files are filled so callers never see null
             // collections or rule.
             settings.Rule ??= new AutoCleanRule();
-            settings.Rule.Actions ??= ["trimWorkingSets"];
+            settings.Rule.Actions ??= [CleanupActionNames.TrimWorkingSets];
             settings.ExcludedExes ??= [];
             settings.AutoCleanApps ??= [];
             return settings;

@@ -244,20 +244,20 @@ public sealed class WindowsMemoryCleaner(WindowsMemoryMonitor monitor)
         var notes = new List<string>();
 
         // Action names are matched case-insensitively and unknown names are ignored.
-        if (requestedActions.Contains("closeApps", StringComparer.OrdinalIgnoreCase))
+        if (requestedActions.Contains(CleanupActionNames.CloseApps, StringComparer.OrdinalIgnoreCase))
         {
             var (closed, closeFailures, usedForceKill) = await CloseSelectedAppsAsync(
                 running, autoCleanApps, currentPid, fgPid, fgExe, userExcludedExes, isAdmin, cancellationToken);
-            executedActions.Add("closeApps");
-            if (usedForceKill) executedActions.Add("forceCloseApps");
+            executedActions.Add(CleanupActionNames.CloseApps);
+            if (usedForceKill) executedActions.Add(CleanupActionNames.ForceCloseApps);
             // Close targets and trim targets are added together, so one process can count twice.
             totalTargets += closed;
             failureItems.AddRange(closeFailures);
         }
 
-        if (requestedActions.Contains("trimWorkingSets", StringComparer.OrdinalIgnoreCase))
+        if (requestedActions.Contains(CleanupActionNames.TrimWorkingSets, StringComparer.OrdinalIgnoreCase))
         {
-            executedActions.Add("trimWorkingSets");
+            executedActions.Add(CleanupActionNames.TrimWorkingSets);
             foreach (var proc in running)
             {
                 if (ProcessSafetyPolicy.CanTrimWorkingSet(proc.Pid, proc.ExeName, currentPid, fgPid, userExcludedExes))
@@ -274,8 +274,8 @@ public sealed class WindowsMemoryCleaner(WindowsMemoryMonitor monitor)
             }
         }
 
-        var doFlush = requestedActions.Contains("flushModified", StringComparer.OrdinalIgnoreCase);
-        var doStandby = requestedActions.Contains("purgeStandby", StringComparer.OrdinalIgnoreCase);
+        var doFlush = requestedActions.Contains(CleanupActionNames.FlushModified, StringComparer.OrdinalIgnoreCase);
+        var doStandby = requestedActions.Contains(CleanupActionNames.PurgeStandby, StringComparer.OrdinalIgnoreCase);
         string? flushModifiedResult = null;
         string? purgeStandbyResult = null;
         if (doFlush || doStandby)
@@ -287,8 +287,8 @@ public sealed class WindowsMemoryCleaner(WindowsMemoryMonitor monitor)
             {
                 // When the privilege cannot be enabled, the actions are still recorded, with a
                 // "failed" result.
-                if (doFlush) { executedActions.Add("flushModified"); flushModifiedResult = "failed"; }
-                if (doStandby) { executedActions.Add("purgeStandby"); purgeStandbyResult = "failed"; }
+                if (doFlush) { executedActions.Add(CleanupActionNames.FlushModified); flushModifiedResult = "failed"; }
+                if (doStandby) { executedActions.Add(CleanupActionNames.PurgeStandby); purgeStandbyResult = "failed"; }
                 notes.Add("시스템 메모리 목록 권한(SeProfileSingleProcessPrivilege)을 켜지 못했습니다.");
             }
             else
@@ -296,7 +296,7 @@ public sealed class WindowsMemoryCleaner(WindowsMemoryMonitor monitor)
                 // 수정된 페이지만 디스크에 반영
                 if (doFlush)
                 {
-                    executedActions.Add("flushModified");
+                    executedActions.Add(CleanupActionNames.FlushModified);
                     // A local copy is needed because the value is passed by ref; the int is 4
                     // bytes, matching sizeof(uint).
                     var flushCmd = MemoryFlushModifiedList;
@@ -312,7 +312,7 @@ public sealed class WindowsMemoryCleaner(WindowsMemoryMonitor monitor)
                 // 재사용 캐시(대기 페이지) 비우기
                 if (doStandby)
                 {
-                    executedActions.Add("purgeStandby");
+                    executedActions.Add(CleanupActionNames.PurgeStandby);
                     var purgeCmd = MemoryPurgeStandbyList;
                     var purgeStatus = NativeMethods.NtSetSystemInformation(
                         NativeMethods.SystemMemoryListInformation,

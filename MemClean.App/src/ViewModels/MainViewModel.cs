@@ -382,12 +382,12 @@ public sealed partial class MainViewModel : ObservableObject, IDisposable
             RuleUsedPercentAtLeast = Math.Clamp(_settings.Rule.UsedPercentAtLeast, 50, 99);
             RuleForMinutes = Math.Clamp(_settings.Rule.ForMinutes, 0, 60);
             RuleCooldownMinutes = Math.Clamp(_settings.Rule.CooldownMinutes, 1, 180);
-            ActionTrimWorkingSets = _settings.Rule.Actions.Contains("trimWorkingSets", StringComparer.OrdinalIgnoreCase);
+            ActionTrimWorkingSets = _settings.Rule.Actions.Contains(CleanupActionNames.TrimWorkingSets, StringComparer.OrdinalIgnoreCase);
             // The purge and flush actions are only shown as on when running as administrator. A
             // non-admin session loading an admin-saved file sees them off.
-            ActionPurgeStandby = IsAdministrator && _settings.Rule.Actions.Contains("purgeStandby", StringComparer.OrdinalIgnoreCase);
-            ActionFlushModified = IsAdministrator && _settings.Rule.Actions.Contains("flushModified", StringComparer.OrdinalIgnoreCase);
-            ActionCloseApps = _settings.Rule.Actions.Contains("closeApps", StringComparer.OrdinalIgnoreCase);
+            ActionPurgeStandby = IsAdministrator && _settings.Rule.Actions.Contains(CleanupActionNames.PurgeStandby, StringComparer.OrdinalIgnoreCase);
+            ActionFlushModified = IsAdministrator && _settings.Rule.Actions.Contains(CleanupActionNames.FlushModified, StringComparer.OrdinalIgnoreCase);
+            ActionCloseApps = _settings.Rule.Actions.Contains(CleanupActionNames.CloseApps, StringComparer.OrdinalIgnoreCase);
             RunAtWindowsStartup = _settings.RunAtWindowsStartup;
             ExcludedExes.Clear();
             foreach (var exe in _settings.ExcludedExes)
@@ -427,29 +427,29 @@ public sealed partial class MainViewModel : ObservableObject, IDisposable
         var actions = new List<string>();
         if (ActionTrimWorkingSets)
         {
-            actions.Add("trimWorkingSets");
+            actions.Add(CleanupActionNames.TrimWorkingSets);
         }
         // The administrator check is repeated here, not only at load. A non-admin session
         // therefore never persists the purge or flush actions, even if the flags were set some
         // other way.
         if (ActionPurgeStandby && IsAdministrator)
         {
-            actions.Add("purgeStandby");
+            actions.Add(CleanupActionNames.PurgeStandby);
         }
         if (ActionFlushModified && IsAdministrator)
         {
-            actions.Add("flushModified");
+            actions.Add(CleanupActionNames.FlushModified);
         }
         if (ActionCloseApps)
         {
-            actions.Add("closeApps");
+            actions.Add(CleanupActionNames.CloseApps);
         }
 
         // The rule always keeps at least one action. If every checkbox is cleared, trimming
         // working sets is saved, so an automatic cleanup never runs with nothing to do.
         if (actions.Count == 0)
         {
-            actions.Add("trimWorkingSets");
+            actions.Add(CleanupActionNames.TrimWorkingSets);
         }
 
         _settings.Rule.Enabled = AutoCleanEnabled;
@@ -784,7 +784,7 @@ public sealed partial class MainViewModel : ObservableObject, IDisposable
         _isAutoCleaning = true;
         try
         {
-            await RunCleanupInternalAsync("auto", _settings.Rule.Actions);
+            await RunCleanupInternalAsync(CleanupTriggers.Auto, _settings.Rule.Actions);
         }
         finally
         {
@@ -943,7 +943,7 @@ public sealed partial class MainViewModel : ObservableObject, IDisposable
             purgedStandby,
             record.BeforeAvailableBytes,
             record.AvailableAfter90sBytes);
-        var triggerText = string.Equals(record.Trigger, "auto", StringComparison.OrdinalIgnoreCase) ? "자동" : "직접";
+        var triggerText = string.Equals(record.Trigger, CleanupTriggers.Auto, StringComparison.OrdinalIgnoreCase) ? "자동" : "직접";
         LastCleanupSummaryLine = UiText.FormatLastCleanupBanner(record.Timestamp, triggerText, movedLine, record.Targets, record.Failed, record.FailureBreakdown);
         LastCleanupSummaryTooltip = UiText.BuildLastCleanupBannerTooltip(purgedStandby.HasValue, record.AvailableAfter90sBytes.HasValue, record.FailureBreakdown);
     }
@@ -957,7 +957,7 @@ public sealed partial class MainViewModel : ObservableObject, IDisposable
         var afterPct = SystemMemorySnapshot.ComputeUsedPercent(total, c.AfterAvailableBytes);
         var purgedStandby = GetPurgedStandbyBytes(c);
 
-        var triggerText = string.Equals(c.Trigger, "auto", StringComparison.OrdinalIgnoreCase) ? "자동" : "직접";
+        var triggerText = string.Equals(c.Trigger, CleanupTriggers.Auto, StringComparison.OrdinalIgnoreCase) ? "자동" : "직접";
         var actionsText = string.Join(", ", c.Actions.Select(TranslateActionName));
         var usedCell = CapacityFormatter.FormatUsagePercent(beforePct);
         var usedAfterCell = CapacityFormatter.FormatUsagePercent(afterPct);
@@ -1003,9 +1003,9 @@ public sealed partial class MainViewModel : ObservableObject, IDisposable
         // empty, which SaveSettingsFromProperties never produces.
         var actions = _settings.Rule.Actions.Count > 0
             ? _settings.Rule.Actions
-            : new List<string> { "trimWorkingSets" };
+            : new List<string> { CleanupActionNames.TrimWorkingSets };
 
-        await RunCleanupInternalAsync("manual", actions);
+        await RunCleanupInternalAsync(CleanupTriggers.Manual, actions);
     }
 
     private async Task RunCleanupInternalAsync(string trigger, IReadOnlyList<string> actions)
@@ -1035,7 +1035,7 @@ public sealed partial class MainViewModel : ObservableObject, IDisposable
 
             var moved = FormatCleanupMovedSummary(record, _latestTotalBytes);
             StatusMessage = UiText.FormatStatusCleanupCompleted(moved, record.Targets, record.Failed, record.FailureBreakdown);
-            if (string.Equals(trigger, "auto", StringComparison.OrdinalIgnoreCase))
+            if (string.Equals(trigger, CleanupTriggers.Auto, StringComparison.OrdinalIgnoreCase))
             {
                 BalloonRequested?.Invoke("자동 메모리 정리 완료", moved, false);
             }
@@ -1363,7 +1363,7 @@ public sealed partial class MainViewModel : ObservableObject, IDisposable
             processSamples: _detailProcessSamples,
             cleanups: Array.Empty<CleanupRecord>(),
             bootTime: LeakDetector.GetCurrentBootTime(now),
-            appVersion: "0.6.0",
+            appVersion: MemCleanProfileDocument.CurrentWindowsAppVersion,
             mode: "detail",
             detailTargetKey: targetLabel);
 
@@ -1691,7 +1691,7 @@ public sealed partial class MainViewModel : ObservableObject, IDisposable
                 processSamples: processSamples,
                 cleanups: cleanups,
                 bootTime: LeakDetector.GetCurrentBootTime(now),
-                appVersion: "0.6.0",
+                appVersion: MemCleanProfileDocument.CurrentWindowsAppVersion,
                 mode: "full",
                 detailTargetKey: null);
             ProfileSerializer.SaveJsonToFile(profile, jsonPath);
