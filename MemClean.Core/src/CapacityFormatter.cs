@@ -141,7 +141,7 @@ public static class CapacityFormatter
         // Positive delta means more memory became available after 90 seconds.
         long delta = availableAfter90sBytes.Value - beforeAvailableBytes;
         if (IsNegligibleMemoryChange(delta, totalBytes))
-            return " · 90초 뒤 거의 그대로";
+            return UiText.After90sUnchangedSuffix;
 
         if (delta > 0)
             return UiText.FormatAfter90sIncreasedSuffix(FormatBytes(delta));
@@ -189,7 +189,7 @@ public static class CapacityFormatter
     public static string FormatCleanupDeltaCell(long freedBytes, long totalBytes)
     {
         if (IsNegligibleMemoryChange(freedBytes, totalBytes))
-            return "거의 그대로";
+            return UiText.CleanupDeltaUnchangedCell;
 
         if (freedBytes > 0)
             return "+" + FormatBytes(freedBytes);

@@ -159,7 +159,7 @@ public static class ProcessSafetyPolicy
             || string.Equals(stem, "MemClean", StringComparison.OrdinalIgnoreCase)
             || string.Equals(stem, "MemClean.App", StringComparison.OrdinalIgnoreCase))
         {
-            return "이 앱 자신";
+            return UiText.SkipReasonSelf;
         }
 
         if (pid <= 4 || string.IsNullOrEmpty(stem)
@@ -167,34 +167,34 @@ public static class ProcessSafetyPolicy
             || string.Equals(stem, "Idle", StringComparison.OrdinalIgnoreCase)
             || string.Equals(stem, "Registry", StringComparison.OrdinalIgnoreCase))
         {
-            return "윈도우 핵심 (커널)";
+            return UiText.SkipReasonWindowsKernel;
         }
 
         if (string.Equals(stem, "dwm", StringComparison.OrdinalIgnoreCase))
         {
-            return "화면을 그리는 윈도우 프로그램 (dwm)";
+            return UiText.SkipReasonDwm;
         }
 
         if (string.Equals(stem, "audiodg", StringComparison.OrdinalIgnoreCase))
         {
-            return "소리를 내는 윈도우 프로그램 (audiodg)";
+            return UiText.SkipReasonAudiodg;
         }
 
         if (string.Equals(stem, "MemCompression", StringComparison.OrdinalIgnoreCase))
         {
-            return "압축된 메모리를 담아 두는 곳 (MemCompression)";
+            return UiText.SkipReasonMemCompression;
         }
 
         // Foreground is reported before user exclusion here, while the group version checks
         // exclusion first.
         if (foregroundPid.HasValue && pid == foregroundPid.Value)
         {
-            return "지금 앞에 있는 앱";
+            return UiText.SkipReasonForegroundApp;
         }
 
         if (IsExcludedByUser(exeName, userExcludedExes))
         {
-            return "정리 제외 목록";
+            return UiText.SkipReasonExcludedList;
         }
 
         // Null means no reason to skip, which matches CanTrimWorkingSet returning true for the
@@ -217,7 +217,7 @@ public static class ProcessSafetyPolicy
             || string.Equals(stem, "MemClean.App", StringComparison.OrdinalIgnoreCase)
             || pids.Count > 0 && pids.All(p => p == currentAppPid))
         {
-            return "이 앱 자신";
+            return UiText.SkipReasonSelf;
         }
 
         if (string.IsNullOrEmpty(stem)
@@ -226,34 +226,34 @@ public static class ProcessSafetyPolicy
             || string.Equals(stem, "Registry", StringComparison.OrdinalIgnoreCase)
             || pids.Count > 0 && pids.All(p => p <= 4))
         {
-            return "윈도우 핵심 (커널)";
+            return UiText.SkipReasonWindowsKernel;
         }
 
         if (string.Equals(stem, "dwm", StringComparison.OrdinalIgnoreCase))
         {
-            return "화면을 그리는 윈도우 프로그램 (dwm)";
+            return UiText.SkipReasonDwm;
         }
 
         if (string.Equals(stem, "audiodg", StringComparison.OrdinalIgnoreCase))
         {
-            return "소리를 내는 윈도우 프로그램 (audiodg)";
+            return UiText.SkipReasonAudiodg;
         }
 
         if (string.Equals(stem, "MemCompression", StringComparison.OrdinalIgnoreCase))
         {
-            return "압축된 메모리를 담아 두는 곳 (MemCompression)";
+            return UiText.SkipReasonMemCompression;
         }
 
         if (IsExcludedByUser(exeKeyOrName, userExcludedExes))
         {
-            return "정리 제외 목록";
+            return UiText.SkipReasonExcludedList;
         }
 
         // The group counts as foreground only when every PID in it is the foreground PID; a group
         // that merely contains it gets no reason.
         if (foregroundPid.HasValue && pids.Count > 0 && pids.All(p => p == foregroundPid.Value))
         {
-            return "지금 앞에 있는 앱";
+            return UiText.SkipReasonForegroundApp;
         }
 
         return null;

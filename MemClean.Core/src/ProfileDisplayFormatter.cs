@@ -13,24 +13,24 @@ public static class ProfileDisplayFormatter
     public static string TranslatePlatform(string? platform) => (platform?.Trim().ToLowerInvariant()) switch
     {
         "windows" => "Windows (PC)",
-        "android" => "안드로이드",
+        "android" => UiText.PlatformAndroid,
         "ios" => "iOS",
         _ when !string.IsNullOrWhiteSpace(platform) => platform!.Trim(),
-        _ => "알 수 없음"
+        _ => UiText.UnknownPlatform
     };
 
     /// <summary>기록된 정리 동작 코드를 사용자에게 보여 줄 문구로.</summary>
     public static string TranslateCleanupAction(string code) => code switch
     {
-        CleanupActionNames.TrimWorkingSets => "안 쓰는 메모리 내려놓기 (작업 집합 비우기)",
-        CleanupActionNames.PurgeStandby => "재사용 캐시 비우기 (대기 목록)",
-        CleanupActionNames.FlushModified => "디스크 쓰기 대기분 쓰기",
-        CleanupActionNames.CloseApps => "고른 앱 닫기",
-        CleanupActionNames.ForceCloseApps => "고른 앱 닫기 (강제로 끄기)",
-        "killBackground" => "뒤에 있는 앱 끄기",
-        "shizukuKill" => "뒤에 있는 앱 끄기 (고급 모드)",
-        "shizukuForceStop" => "뒤에 있는 앱 강제로 끄기 (고급 모드)",
-        "clearOwnCache" => "임시 데이터 비우기 (이전 판)",
+        CleanupActionNames.TrimWorkingSets => UiText.ActionTrimWorkingSets,
+        CleanupActionNames.PurgeStandby => UiText.ActionPurgeStandby,
+        CleanupActionNames.FlushModified => UiText.ActionFlushModified,
+        CleanupActionNames.CloseApps => UiText.ActionCloseApps,
+        CleanupActionNames.ForceCloseApps => UiText.ActionForceCloseApps,
+        "killBackground" => UiText.ActionKillBackground,
+        "shizukuKill" => UiText.ActionShizukuKill,
+        "shizukuForceStop" => UiText.ActionShizukuForceStop,
+        "clearOwnCache" => UiText.ActionClearOwnCache,
         _ when !string.IsNullOrWhiteSpace(code) => code,
         _ => "-"
     };
@@ -38,10 +38,10 @@ public static class ProfileDisplayFormatter
     /// <summary>기록된 발열 상태 코드를 화면에 표시할 문구로 바꿉니다.</summary>
     public static string TranslateThermalState(string? state) => state?.Trim().ToLowerInvariant() switch
     {
-        "nominal" => "보통",
-        "fair" => "약간 높음",
-        "serious" => "높음",
-        "critical" => "매우 높음",
+        "nominal" => UiText.ThermalNominal,
+        "fair" => UiText.ThermalFair,
+        "serious" => UiText.ThermalSerious,
+        "critical" => UiText.ThermalCritical,
         _ when !string.IsNullOrWhiteSpace(state) => state!,
         _ => "-"
     };
@@ -87,7 +87,7 @@ public static class ProfileDisplayFormatter
                     if (TryGetInt64(android, "swapTotalBytes", out var swap) && swap > 0)
                         description.Add(UiText.ExtraSwapTotal(CapacityFormatter.FormatBytes(swap)));
                     if (TryGetBool(android, "lowMemory", out var low) && low)
-                        description.Add("메모리 부족 상태: 예");
+                        description.Add(UiText.ExtraLowMemory);
                 }
                 break;
 

@@ -259,7 +259,7 @@ public static class ProfileSerializer
         {
             throw new InvalidProfileException(
                 parsed.ErrorCode ?? "InvalidProfile",
-                parsed.UserErrorMessage ?? "이 파일은 MemClean 프로필이 아닙니다.",
+                parsed.UserErrorMessage ?? UiText.ErrProfileGeneric,
                 null);
         }
 
@@ -278,7 +278,7 @@ public static class ProfileSerializer
             return new ProfileLoadResult(
                 false,
                 null,
-                "이 파일은 MemClean 프로필이 아닙니다. 파일 내용이 비어 있습니다.",
+                UiText.ErrProfileEmpty,
                 "EmptyContent");
         }
 
@@ -292,7 +292,7 @@ public static class ProfileSerializer
                 return new ProfileLoadResult(
                     false,
                     null,
-                    "이 파일은 MemClean 프로필이 아닙니다. 올바른 JSON 객체 형식이 아닙니다.",
+                    UiText.ErrProfileNotObject,
                     "NotJsonObject");
             }
 
@@ -331,7 +331,7 @@ public static class ProfileSerializer
                 return new ProfileLoadResult(
                     false,
                     null,
-                    "이 파일은 MemClean 프로필이 아닙니다. 프로필 내용을 읽을 수 없습니다.",
+                    UiText.ErrProfileNullDoc,
                     "NullDocument");
             }
 
@@ -402,7 +402,7 @@ public static class ProfileSerializer
             return new ProfileLoadResult(
                 false,
                 null,
-                "이 파일은 MemClean 프로필이 아닙니다. JSON 형식이 올바르지 않거나 손상된 파일입니다.",
+                UiText.ErrProfileInvalidJson,
                 "InvalidJson");
         }
     }
@@ -416,7 +416,7 @@ public static class ProfileSerializer
             return new ProfileLoadResult(
                 false,
                 null,
-                "선택한 프로필 파일을 찾을 수 없습니다.",
+                UiText.ErrProfileFileNotFound,
                 "FileNotFound");
         }
 
@@ -432,7 +432,7 @@ public static class ProfileSerializer
             return new ProfileLoadResult(
                 false,
                 null,
-                "파일을 읽는 중 문제가 생겼습니다. 다른 프로그램에서 사용 중인지 확인해 주세요.",
+                UiText.ErrProfileReadFailed,
                 "FileReadError");
         }
     }

@@ -282,14 +282,14 @@ public sealed class WindowsMemoryCleaner(WindowsMemoryMonitor monitor)
         {
             // Without admin rights neither action is added to executedActions and both results
             // stay null.
-            if (!isAdmin) notes.Add("관리자 권한이 없어 재사용 캐시 비우기와 디스크 쓰기 대기분 쓰기를 건너뛰었습니다.");
+            if (!isAdmin) notes.Add(UiText.NoteSkippedAdminActions);
             else if (!EnableSingleProcessProfilePrivilege())
             {
                 // When the privilege cannot be enabled, the actions are still recorded, with a
                 // "failed" result.
                 if (doFlush) { executedActions.Add(CleanupActionNames.FlushModified); flushModifiedResult = "failed"; }
                 if (doStandby) { executedActions.Add(CleanupActionNames.PurgeStandby); purgeStandbyResult = "failed"; }
-                notes.Add("시스템 메모리 목록 권한(SeProfileSingleProcessPrivilege)을 켜지 못했습니다.");
+                notes.Add(UiText.NotePrivilegeEnableFailed);
             }
             else
             {

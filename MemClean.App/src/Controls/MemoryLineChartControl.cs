@@ -245,7 +245,7 @@ public sealed class MemoryLineChartControl : FrameworkElement
         if (Samples is null || Samples.Count == 0)
         {
             var noDataLabel = new FormattedText(
-                "아직 측정 기록이 없습니다.",
+                UiText.ChartEmptyMessage,
                 CultureInfo.CurrentUICulture,
                 FlowDirection.LeftToRight,
                 LabelTypeface,

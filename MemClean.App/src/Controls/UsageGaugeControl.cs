@@ -17,7 +17,7 @@ public sealed class UsageGaugeControl : FrameworkElement
 
     public static readonly DependencyProperty SubLabelProperty =
         DependencyProperty.Register(nameof(SubLabel), typeof(string), typeof(UsageGaugeControl),
-            new FrameworkPropertyMetadata("메모리 사용률", FrameworkPropertyMetadataOptions.AffectsRender));
+            new FrameworkPropertyMetadata(UiText.GaugeSubLabel, FrameworkPropertyMetadataOptions.AffectsRender));
 
     private static readonly Pen TrackPen;
     private static readonly Brush PrimaryTextBrush;

@@ -1,6 +1,7 @@
 using System.Globalization;
 using System.Windows.Data;
 using System.Windows.Media;
+using MemClean.Core;
 
 namespace MemClean.App.Converters;
 
@@ -21,10 +22,10 @@ public sealed class StatusBadgeBackgroundConverter : IValueConverter
         // normal brush.
         return value switch
         {
-            "계속 늘어남" => LeakBg,
-            "정리 제외 목록" => ExcludedBg,
-            string s when s.StartsWith("정리 안 함: ", StringComparison.Ordinal) => ExcludedBg,
-            "자동 정리 목록" => AutoTargetBg,
+            UiText.StatusLeakSuspect => LeakBg,
+            UiText.StatusExcluded => ExcludedBg,
+            string s when s.StartsWith(UiText.DoNotCleanPrefix, StringComparison.Ordinal) => ExcludedBg,
+            UiText.StatusAutoCleanTarget => AutoTargetBg,
             _ => NormalBg,
         };
     }
@@ -57,10 +58,10 @@ public sealed class StatusBadgeForegroundConverter : IValueConverter
     {
         return value switch
         {
-            "계속 늘어남" => LeakFg,
-            "정리 제외 목록" => ExcludedFg,
-            string s when s.StartsWith("정리 안 함: ", StringComparison.Ordinal) => ExcludedFg,
-            "자동 정리 목록" => AutoTargetFg,
+            UiText.StatusLeakSuspect => LeakFg,
+            UiText.StatusExcluded => ExcludedFg,
+            string s when s.StartsWith(UiText.DoNotCleanPrefix, StringComparison.Ordinal) => ExcludedFg,
+            UiText.StatusAutoCleanTarget => AutoTargetFg,
             _ => NormalFg,
         };
     }

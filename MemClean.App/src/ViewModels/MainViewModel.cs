@@ -59,16 +59,16 @@ public sealed partial class MainViewModel : ObservableObject, IDisposable
     private double currentUsedPercent;
 
     [ObservableProperty]
-    private string usedAndTotalText = "측정 중…";
+    private string usedAndTotalText = UiText.MeasuringPlaceholder;
 
     [ObservableProperty]
-    private string availableMemoryText = "측정 중…";
+    private string availableMemoryText = UiText.MeasuringPlaceholder;
 
     [ObservableProperty]
-    private string commitMemoryText = "측정 중…";
+    private string commitMemoryText = UiText.MeasuringPlaceholder;
 
     [ObservableProperty]
-    private string standbyMemoryText = "측정 중…";
+    private string standbyMemoryText = UiText.MeasuringPlaceholder;
 
     [ObservableProperty]
     private string modifiedMemoryText = string.Empty;
@@ -80,35 +80,35 @@ public sealed partial class MainViewModel : ObservableObject, IDisposable
     private string modifiedAndFreeZeroText = string.Empty;
 
     [ObservableProperty]
-    private string systemCacheValueText = "측정 중…";
+    private string systemCacheValueText = UiText.MeasuringPlaceholder;
 
     [ObservableProperty]
     private string kernelValueText = string.Empty;
 
     [ObservableProperty]
-    private string cacheAndKernelText = "측정 중…";
+    private string cacheAndKernelText = UiText.MeasuringPlaceholder;
 
     [ObservableProperty]
-    private string lastCleanupSummaryLine = "아직 정리 기록이 없습니다.";
+    private string lastCleanupSummaryLine = UiText.NoCleanupYetLine;
 
     [ObservableProperty]
-    private string lastCleanupSummaryTooltip = "정리 3초 뒤 사용 가능 메모리에서 정리 직전 값을 뺀 것입니다. 그사이 다른 프로그램의 움직임도 들어갑니다.";
+    private string lastCleanupSummaryTooltip = UiText.TipCleanupResult;
 
     [ObservableProperty]
     private bool isCleaningBusy;
 
     [ObservableProperty]
-    private string cleanButtonText = "지금 정리";
+    private string cleanButtonText = UiText.CleanNowButton;
 
     [ObservableProperty]
-    private string statusMessage = "실시간 메모리를 재고 있습니다.";
+    private string statusMessage = UiText.InitialStatusMeasuring;
 
     [ObservableProperty]
     private IReadOnlyList<MemorySamplePoint> dashboardChartSamples = Array.Empty<MemorySamplePoint>();
 
     /// <summary>대시보드 카드용: 이 앱 자신이 쓰는 메모리 한 줄.</summary>
     [ObservableProperty]
-    private string selfMemoryDashboardLine = "MemClean 자신: 측정 중…";
+    private string selfMemoryDashboardLine = UiText.SelfMemoryMeasuringLine;
 
     /// <summary>대시보드 카드용: 이 앱 자신의 메모리 자세한 안내.</summary>
     [ObservableProperty]
@@ -221,7 +221,7 @@ public sealed partial class MainViewModel : ObservableObject, IDisposable
 
     public bool HasAutoCleanStatusText => !string.IsNullOrWhiteSpace(AutoCleanStatusText);
 
-    public string TrayAutoCleanMenuText => AutoCleanEnabled ? "자동 정리 끄기 (현재 켜짐)" : "자동 정리 켜기 (현재 꺼짐)";
+    public string TrayAutoCleanMenuText => AutoCleanEnabled ? UiText.TrayVmToggleTurnOff : UiText.TrayVmToggleTurnOn;
 
     [ObservableProperty]
     private int ruleUsedPercentAtLeast = 85;
@@ -229,7 +229,7 @@ public sealed partial class MainViewModel : ObservableObject, IDisposable
     [ObservableProperty]
     private int ruleForMinutes = 2;
 
-    public string RuleDurationUnitText => RuleForMinutes == 0 ? "분 (재자마자)" : "분 넘게 이어지면";
+    public string RuleDurationUnitText => RuleForMinutes == 0 ? UiText.RuleDurationUnitZero : UiText.RuleDurationUnitContinued;
 
     [ObservableProperty]
     private int ruleCooldownMinutes = 10;
@@ -272,15 +272,15 @@ public sealed partial class MainViewModel : ObservableObject, IDisposable
     public bool CanChangeRunAtStartup => !IsAdministrator;
 
     public string RunAtStartupSubtext => IsAdministrator
-        ? "관리자로 실행 중에는 바꿀 수 없습니다. 일반 권한으로 켰을 때 바꿔 주세요."
-        : "기본값은 꺼짐입니다. 윈도우 시작 때는 일반 권한으로 켜집니다 (관리자 기능은 꺼진 채).";
+        ? UiText.RunAtStartupAdminDisabledNotice
+        : UiText.RunAtStartupHint;
 
     public string RunAtStartupTooltipText => IsAdministrator
-        ? "관리자 보호가 켜진 PC 에서는 관리자 쪽 설정이 따로 저장되어, 여기서 바꾸면 다음 로그인 때 적용되지 않을 수 있습니다."
-        : "윈도우 시작 때는 일반 권한으로 켜집니다 (관리자 기능은 꺼진 채).";
+        ? UiText.TipRunAtStartupAdminDisabled
+        : UiText.TipRunAtStartup;
 
     [ObservableProperty]
-    private string bundleCachePreviewText = "지울 지난 판 폴더가 없습니다 (0개 · 0.0 MB)";
+    private string bundleCachePreviewText = UiText.BundleCacheEmptyPreview;
 
     [ObservableProperty]
     private bool hasRemovableBundleFolders;
@@ -633,7 +633,7 @@ public sealed partial class MainViewModel : ObservableObject, IDisposable
             UsedAndTotalText = $"{CapacityFormatter.FormatBytes(snap.UsedBytes)} / {CapacityFormatter.FormatBytes(snap.TotalBytes)}";
             AvailableMemoryText = UiText.FormatAvailableMemory(CapacityFormatter.FormatBytes(snap.AvailableBytes));
             // Commit text is only updated when both values were read. Otherwise the previous text,
-            // or "측정 중…", is left in place.
+            // or UiText.MeasuringPlaceholder, is left in place.
             if (snap.CommitBytes is not null && snap.CommitLimitBytes is not null)
             {
                 CommitMemoryText = $"{CapacityFormatter.FormatBytes(snap.CommitBytes.Value)} / {CapacityFormatter.FormatBytes(snap.CommitLimitBytes.Value)}";
@@ -641,7 +641,7 @@ public sealed partial class MainViewModel : ObservableObject, IDisposable
 
             StandbyMemoryText = snap.StandbyBytes is not null
                 ? CapacityFormatter.FormatBytes(snap.StandbyBytes.Value)
-                : "확인 안 됨";
+                : UiText.UnavailableValue;
 
             var modifiedText = snap.ModifiedBytes is not null ? CapacityFormatter.FormatBytes(snap.ModifiedBytes.Value) : "-";
             var freeZeroText = snap.FreeZeroBytes is not null ? CapacityFormatter.FormatBytes(snap.FreeZeroBytes.Value) : "-";
@@ -924,8 +924,8 @@ public sealed partial class MainViewModel : ObservableObject, IDisposable
     {
         if (record is null)
         {
-            LastCleanupSummaryLine = "아직 정리 기록이 없습니다.";
-            LastCleanupSummaryTooltip = "정리 3초 뒤 사용 가능 메모리에서 정리 직전 값을 뺀 것입니다. 그사이 다른 프로그램의 움직임도 들어갑니다.";
+            LastCleanupSummaryLine = UiText.NoCleanupYetLine;
+            LastCleanupSummaryTooltip = UiText.TipCleanupResult;
             return;
         }
 
@@ -943,7 +943,7 @@ public sealed partial class MainViewModel : ObservableObject, IDisposable
             purgedStandby,
             record.BeforeAvailableBytes,
             record.AvailableAfter90sBytes);
-        var triggerText = string.Equals(record.Trigger, CleanupTriggers.Auto, StringComparison.OrdinalIgnoreCase) ? "자동" : "직접";
+        var triggerText = string.Equals(record.Trigger, CleanupTriggers.Auto, StringComparison.OrdinalIgnoreCase) ? UiText.TriggerAuto : UiText.TriggerManual;
         LastCleanupSummaryLine = UiText.FormatLastCleanupBanner(record.Timestamp, triggerText, movedLine, record.Targets, record.Failed, record.FailureBreakdown);
         LastCleanupSummaryTooltip = UiText.BuildLastCleanupBannerTooltip(purgedStandby.HasValue, record.AvailableAfter90sBytes.HasValue, record.FailureBreakdown);
     }
@@ -957,7 +957,7 @@ public sealed partial class MainViewModel : ObservableObject, IDisposable
         var afterPct = SystemMemorySnapshot.ComputeUsedPercent(total, c.AfterAvailableBytes);
         var purgedStandby = GetPurgedStandbyBytes(c);
 
-        var triggerText = string.Equals(c.Trigger, CleanupTriggers.Auto, StringComparison.OrdinalIgnoreCase) ? "자동" : "직접";
+        var triggerText = string.Equals(c.Trigger, CleanupTriggers.Auto, StringComparison.OrdinalIgnoreCase) ? UiText.TriggerAuto : UiText.TriggerManual;
         var actionsText = string.Join(", ", c.Actions.Select(TranslateActionName));
         var usedCell = CapacityFormatter.FormatUsagePercent(beforePct);
         var usedAfterCell = CapacityFormatter.FormatUsagePercent(afterPct);
@@ -1011,8 +1011,8 @@ public sealed partial class MainViewModel : ObservableObject, IDisposable
     private async Task RunCleanupInternalAsync(string trigger, IReadOnlyList<string> actions)
     {
         IsCleaningBusy = true;
-        CleanButtonText = "정리하고 3초 뒤 다시 재는 중…";
-        StatusMessage = "정리하고 3초 뒤 사용 가능 메모리 변화를 재는 중입니다…";
+        CleanButtonText = UiText.CleanBusyButton;
+        StatusMessage = UiText.StatusCleaningMeasuring;
         // A new cleanup replaces any still-waiting delayed measurement from the previous one, so
         // an old record is not updated with numbers affected by this cleanup.
         CancelPendingAfter90sMeasurement();
@@ -1037,7 +1037,7 @@ public sealed partial class MainViewModel : ObservableObject, IDisposable
             StatusMessage = UiText.FormatStatusCleanupCompleted(moved, record.Targets, record.Failed, record.FailureBreakdown);
             if (string.Equals(trigger, CleanupTriggers.Auto, StringComparison.OrdinalIgnoreCase))
             {
-                BalloonRequested?.Invoke("자동 메모리 정리 완료", moved, false);
+                BalloonRequested?.Invoke(UiText.BalloonAutoCleanDoneTitle, moved, false);
             }
 
             ScheduleAfter90sMeasurement(cleanupRowId, execution.ActionsFinishedAt);
@@ -1047,7 +1047,7 @@ public sealed partial class MainViewModel : ObservableObject, IDisposable
             // Busy state is reset in finally even when the cleaner throws. The exception still
             // propagates to the caller.
             IsCleaningBusy = false;
-            CleanButtonText = "지금 정리";
+            CleanButtonText = UiText.CleanNowButton;
         }
     }
 
@@ -1189,7 +1189,7 @@ public sealed partial class MainViewModel : ObservableObject, IDisposable
 
         var confirmResult = MessageBox.Show(
             UiText.FormatCloseProcessPrompt(row.Name, row.Count),
-            "프로그램 닫기 확인",
+            UiText.DialogCloseAppConfirmTitle,
             MessageBoxButton.YesNo,
             MessageBoxImage.Warning);
 
@@ -1373,9 +1373,9 @@ public sealed partial class MainViewModel : ObservableObject, IDisposable
 
         var saveDialog = new Microsoft.Win32.SaveFileDialog
         {
-            Title = "자세히 기록한 프로필 저장",
+            Title = UiText.DialogSaveDetailTitle,
             FileName = suggestedFileNameOnly,
-            Filter = "JSON 프로필 (*.json)|*.json",
+            Filter = UiText.DialogSaveDetailFilter,
             InitialDirectory = _dataDirectory,
         };
 
@@ -1420,8 +1420,8 @@ public sealed partial class MainViewModel : ObservableObject, IDisposable
     {
         var dialog = new Microsoft.Win32.OpenFileDialog
         {
-            Title = "메모리 프로필 파일 열기 (읽기 전용)",
-            Filter = "MemClean 프로필 JSON (*.json)|*.json|모든 파일 (*.*)|*.*",
+            Title = UiText.DialogOpenProfileTitle,
+            Filter = UiText.DialogOpenProfileFilter,
         };
 
         if (dialog.ShowDialog() != true)
@@ -1438,7 +1438,7 @@ public sealed partial class MainViewModel : ObservableObject, IDisposable
         var loadResult = ProfileSerializer.TryLoadProfileFromFile(filePath);
         if (!loadResult.IsSuccess || loadResult.Document is null)
         {
-            ProfileErrorMessage = loadResult.UserErrorMessage ?? "이 파일은 MemClean 프로필이 아닙니다.";
+            ProfileErrorMessage = loadResult.UserErrorMessage ?? UiText.ErrProfileGeneric;
             ProfileErrorDetail = UiText.FormatProfileErrorDetail(fileName);
             ShowProfileErrorDialog = true;
             StatusMessage = ProfileErrorMessage;
@@ -1456,9 +1456,9 @@ public sealed partial class MainViewModel : ObservableObject, IDisposable
         var platformLabel = ProfileDisplayFormatter.TranslatePlatform(doc.Platform);
         OpenedProfileFileName = fileName;
         OpenedProfilePlatformText = string.IsNullOrWhiteSpace(doc.Platform) ? platformLabel : $"{platformLabel} ({doc.Platform})";
-        OpenedProfileModelText = string.IsNullOrWhiteSpace(doc.Device.Model) ? "정보 없음" : doc.Device.Model;
-        OpenedProfileOsText = string.IsNullOrWhiteSpace(doc.Device.Os) ? "정보 없음" : doc.Device.Os;
-        OpenedProfileTotalMemoryText = totalBytes > 0 ? CapacityFormatter.FormatBytes(totalBytes) : "정보 없음";
+        OpenedProfileModelText = string.IsNullOrWhiteSpace(doc.Device.Model) ? UiText.UnknownInfo : doc.Device.Model;
+        OpenedProfileOsText = string.IsNullOrWhiteSpace(doc.Device.Os) ? UiText.UnknownInfo : doc.Device.Os;
+        OpenedProfileTotalMemoryText = totalBytes > 0 ? CapacityFormatter.FormatBytes(totalBytes) : UiText.UnknownInfo;
         var extraSummary = ProfileDisplayFormatter.BuildPlatformExtraSummary(doc);
         // IntervalSec is shown as at least 1, so a missing or 0 interval in the file never appears
         // as 0.
@@ -1498,8 +1498,8 @@ public sealed partial class MainViewModel : ObservableObject, IDisposable
             // so the chart axis is not zero-width.
             OpenedProfileChartStart = doc.Range.From != default ? doc.Range.From : doc.CreatedAt;
             OpenedProfileChartEnd = doc.Range.To != default ? doc.Range.To : doc.CreatedAt.AddMinutes(1);
-            OpenedProfileChartTitle = "프로필 메모리 사용률";
-            OpenedProfileChartSubtitle = "아직 측정 기록이 없습니다.";
+            OpenedProfileChartTitle = UiText.ProfileChartDefaultTitle;
+            OpenedProfileChartSubtitle = UiText.ProfileChartNoSamples;
         }
 
         OpenedProfileCleanupRows.Clear();
@@ -1540,7 +1540,7 @@ public sealed partial class MainViewModel : ObservableObject, IDisposable
                 PeakPrivateBytesText = CapacityFormatter.FormatBytes(peakPrivate),
                 WorkingSetText = latestWorkingSet is not null ? CapacityFormatter.FormatBytes(latestWorkingSet.Value) : "-",
                 SampleCountText = UiText.FormatSampleTimes(orderedSamples.Count),
-                StatusText = entry.LeakSuspect ? "계속 늘어남" : "정상",
+                StatusText = entry.LeakSuspect ? UiText.StatusLeakSuspect : UiText.StatusNormal,
                 LatestPrivateBytes = latestPrivate,
             });
         }
@@ -1557,8 +1557,8 @@ public sealed partial class MainViewModel : ObservableObject, IDisposable
         HasOpenedProfileProcesses = OpenedProfileProcessRows.Count > 0;
         OpenedProfileProcessHeaderText = UiText.FormatProfileProcessHeader(OpenedProfileProcessRows.Count, platformLower == "android");
         OpenedProfileEmptyProcessHintText = platformLower == "ios"
-            ? "이 프로필에는 앱별 메모리 기록이 없습니다 (iOS 는 다른 앱의 메모리를 알려 주지 않습니다)."
-            : "이 프로필에는 앱·프로그램별 메모리 기록이 없습니다.";
+            ? UiText.ProfileIosEmptyProcessesHint
+            : UiText.ProfileGeneralEmptyProcessesHint;
 
         ShowProfileErrorDialog = false;
         IsViewingExternalProfile = true;
@@ -1573,7 +1573,7 @@ public sealed partial class MainViewModel : ObservableObject, IDisposable
     public void CloseExternalProfile()
     {
         IsViewingExternalProfile = false;
-        StatusMessage = "현재 PC 메모리 기록 화면으로 돌아왔습니다.";
+        StatusMessage = UiText.StatusReturnedToPcHistory;
     }
 
     [RelayCommand]
@@ -1591,7 +1591,7 @@ public sealed partial class MainViewModel : ObservableObject, IDisposable
         if (preview.RemovableFolderCount <= 0)
         {
             ShowBundleCleanConfirmDialog = false;
-            StatusMessage = "지울 지난 판 폴더가 없습니다 (0개 · 0.0 MB)";
+            StatusMessage = UiText.BundleCacheEmptyPreview;
             return;
         }
 
@@ -1629,9 +1629,9 @@ public sealed partial class MainViewModel : ObservableObject, IDisposable
 
         var dialog = new Microsoft.Win32.SaveFileDialog
         {
-            Title = "JSON 내보내기",
+            Title = UiText.DialogExportJsonTitle,
             FileName = fileName,
-            Filter = "JSON 파일 (*.json)|*.json",
+            Filter = UiText.DialogExportJsonFilter,
         };
 
         if (dialog.ShowDialog() == true)
@@ -1650,9 +1650,9 @@ public sealed partial class MainViewModel : ObservableObject, IDisposable
 
         var dialog = new Microsoft.Win32.SaveFileDialog
         {
-            Title = "CSV 내보내기",
+            Title = UiText.DialogExportCsvTitle,
             FileName = fileName,
-            Filter = "CSV 파일 (*.csv)|*.csv",
+            Filter = UiText.DialogExportCsvFilter,
         };
 
         if (dialog.ShowDialog() == true)
@@ -1833,7 +1833,7 @@ public sealed partial class MainViewModel : ObservableObject, IDisposable
             return;
         }
 
-        StatusMessage = "관리자로 다시 시작을 취소했거나 실행하지 못했습니다.";
+        StatusMessage = UiText.StatusAdminRestartCancelled;
     }
 
     public void ToggleAutoCleanFromTray()
