@@ -34,7 +34,7 @@ public sealed record BundleCacheCleanResult(
 public static class BundleCacheCleaner
 {
     public static string ResolveDefaultRootDirectory() =>
-        System.IO.Path.Combine(
+        Path.Combine(
             Path.GetTempPath(),
             ".net",
             "MemClean");

@@ -1,5 +1,5 @@
 using System;
-using System.Runtime.CompilerServices;
+using System.Globalization;
 
 namespace MemClean.Core;
 
@@ -31,7 +31,7 @@ public static class CapacityFormatter
         if (magnitude >= BytesPerGb)
         {
             double gb = magnitude / BytesPerGb;
-            return string.Create(global::System.Globalization.CultureInfo.InvariantCulture, $"{prefix}{gb:F1} GB");
+            return string.Create(CultureInfo.InvariantCulture, $"{prefix}{gb:F1} GB");
         }
 
         // Values rounding up to 1024.0 MB switch to GB below, e.g. 1023.96 MB shows as "1.0 GB"
@@ -43,10 +43,10 @@ public static class CapacityFormatter
         if (mb >= 1024)
         {
             double gb = magnitude / BytesPerGb;
-            return string.Create(global::System.Globalization.CultureInfo.InvariantCulture, $"{prefix}{gb:F1} GB");
+            return string.Create(CultureInfo.InvariantCulture, $"{prefix}{gb:F1} GB");
         }
 
-        return string.Create(global::System.Globalization.CultureInfo.InvariantCulture, $"{prefix}{mb:F1} MB");
+        return string.Create(CultureInfo.InvariantCulture, $"{prefix}{mb:F1} MB");
     }
 
     /// <summary>
@@ -95,7 +95,7 @@ public static class CapacityFormatter
             return "0.0%";
 
         decimal clamped = Math.Truncate((decimal)Math.Clamp(percent, 0d, 100d) * 10m) / 10m;
-        return string.Create(global::System.Globalization.CultureInfo.InvariantCulture, $"{clamped:F1}%");
+        return string.Create(CultureInfo.InvariantCulture, $"{clamped:F1}%");
     }
 
     /// <summary>
@@ -115,7 +115,7 @@ public static class CapacityFormatter
     /// Culture-invariant 숫자 문자열만(두 자리 자리맞춤·GDI 2셀과 맞춤). <see cref="ComputeTrayBadgeNumber"/> 참고.
     /// </summary>
     public static string FormatTrayBadgeText(double percent)
-        => ComputeTrayBadgeNumber(percent).ToString(global::System.Globalization.CultureInfo.InvariantCulture);
+        => ComputeTrayBadgeNumber(percent).ToString(CultureInfo.InvariantCulture);
 
     /// <summary>
     /// A change smaller than 0.5% of total RAM counts as essentially unchanged.

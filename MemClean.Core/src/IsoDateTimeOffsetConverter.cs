@@ -15,13 +15,13 @@ public sealed class IsoDateTimeOffsetConverter : JsonConverter<DateTimeOffset>
     /// </summary>
     public const string IsoFormat = "yyyy-MM-dd'T'HH:mm:sszzz";
 
-    public override DateTimeOffset Read(ref Utf8JsonReader reader, Type typeToConvert, System.Text.Json.JsonSerializerOptions options)
+    public override DateTimeOffset Read(ref Utf8JsonReader reader, Type typeToConvert, JsonSerializerOptions options)
     {
         var text = reader.GetString();
         // A null JSON token or blank string is rejected instead of being parsed to a default time.
         if (string.IsNullOrWhiteSpace(text))
         {
-            throw new System.Text.Json.JsonException("Timestamp cannot be null or empty.");
+            throw new JsonException("Timestamp cannot be null or empty.");
         }
 
         // Parse accepts any ISO-like text with an offset, not only the exact format written by
@@ -29,7 +29,7 @@ public sealed class IsoDateTimeOffsetConverter : JsonConverter<DateTimeOffset>
         return DateTimeOffset.Parse(text, CultureInfo.InvariantCulture, DateTimeStyles.RoundtripKind);
     }
 
-    public override void Write(Utf8JsonWriter writer, DateTimeOffset value, System.Text.Json.JsonSerializerOptions options)
+    public override void Write(Utf8JsonWriter writer, DateTimeOffset value, JsonSerializerOptions options)
     {
         writer.WriteStringValue(value.ToString(IsoFormat, CultureInfo.InvariantCulture));
     }

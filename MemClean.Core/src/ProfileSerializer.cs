@@ -129,7 +129,7 @@ public static class ProfileSerializer
 
         var resolvedMode = isDetail ? "detail" : "full";
         var processScope = isDetail
-            ? processSamples.Where(p => string.Equals(p.Key, detailTargetKey!, StringComparison.OrdinalIgnoreCase)).ToList()
+            ? processSamples.Where(p => string.Equals(p.Key, detailTargetKey, StringComparison.OrdinalIgnoreCase)).ToList()
             : processSamples;
 
         // The time range covers the earliest to the latest system sample. With no samples, both
@@ -141,7 +141,7 @@ public static class ProfileSerializer
             ? systemSamples.Max(static s => s.Timestamp)
             : createdAt;
 
-        var doc = new MemCleanProfileDocument
+        return new MemCleanProfileDocument
         {
             Format = ExpectedFormat,
             Version = SupportedVersion,
@@ -236,8 +236,6 @@ public static class ProfileSerializer
                 })
                 .ToList()
         };
-
-        return doc;
     }
 
     public static string SerializeJson(MemCleanProfileDocument document)

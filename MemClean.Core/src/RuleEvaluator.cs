@@ -26,7 +26,7 @@ public static class RuleEvaluator
         // Int128 keeps the percent comparison exact in integers; e.g. 16 GiB total and 80% needs
         // used*100 >= 80*total, with no rounding.
         var used = (Int128)(sample.TotalBytes - sample.AvailableBytes);
-        var required = (Int128)usedPercentAtLeast * (Int128)sample.TotalBytes;
+        var required = (Int128)usedPercentAtLeast * sample.TotalBytes;
         return used * 100 >= required;
     }
 

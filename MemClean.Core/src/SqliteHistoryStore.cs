@@ -536,8 +536,7 @@ public sealed class SqliteHistoryStore : IDisposable
                 using var reader = cmd.ExecuteReader();
                 while (reader.Read())
                 {
-                    var s = ReadSystemSample(reader);
-                    rawSamples.Add(s);
+                    rawSamples.Add(ReadSystemSample(reader));
                 }
             }
 

@@ -102,7 +102,7 @@ public sealed class WindowsMemoryCleaner(WindowsMemoryMonitor monitor)
 
     /// <summary>
     /// 프로세스 작업 집합 축소 결과를 Win32 에러 분류까지 포함해 돌려준다.
-    /// 진단·실패 사유 안내(R2-3)용 — 성공 여부만 필요하면 위의 bool 버전을 쓴다.
+    /// 진단·실패 사유 안내용 — 성공 여부만 필요하면 위의 bool 버전을 쓴다.
     /// </summary>
     public static (bool success, CleanupFailureItem? failure) TryTrimProcessWorkingSetDetailed(int pid, bool isRunningAsAdmin)
     {
@@ -332,7 +332,7 @@ public sealed class WindowsMemoryCleaner(WindowsMemoryMonitor monitor)
         }
 
         // 실행이 끝난 시각은 이 대기 전에 잡아 둔다 — 주기 만료의 기준은 종료/닫기부터 다음 실행까지라
-        // 대기 시간을 뺀다(대기 뒤에 잡으면 다음 실행이 최소 간격만큼 늦어진다, R9-17).
+        // 대기 시간을 뺀다(대기 뒤에 잡으면 다음 실행이 최소 간격만큼 늦어진다).
         var actionsFinishedAt = DateTimeOffset.Now;
         // Cancelling during this wait throws, and no record is produced even though the actions
         // already ran.

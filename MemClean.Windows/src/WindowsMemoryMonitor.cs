@@ -182,7 +182,7 @@ public sealed class WindowsMemoryMonitor : IDisposable
         const int SystemProcessInformation = 5;
         // This is NTSTATUS 0xC0000004, the status that NtQuerySystemInformation returns when the
         // buffer is too small. It is compared as a signed int against the native return value.
-        const uint STATUS_INFO_LENGTH_MISMATCH = unchecked((uint)-1073741820);
+        const uint STATUS_INFO_LENGTH_MISMATCH = 0xC0000004;
 
         uint bufferSize = 512 * 1024;
         var buffer = Marshal.AllocHGlobal((int)bufferSize);

@@ -1448,10 +1448,9 @@ public sealed partial class MainViewModel : ObservableObject, IDisposable
         var doc = loadResult.Document;
         // The device total is preferred, then the newest sample's total, then 0. Zero means
         // "unknown" for display.
-        var resolvedTotalBytes = doc.Device.TotalBytes > 0
+        var totalBytes = doc.Device.TotalBytes > 0
             ? doc.Device.TotalBytes
             : doc.Samples.Count > 0 ? doc.Samples[^1].TotalBytes : 0L;
-        var totalBytes = resolvedTotalBytes;
         var platformLower = doc.Platform?.Trim().ToLowerInvariant() ?? string.Empty;
         var platformLabel = ProfileDisplayFormatter.TranslatePlatform(doc.Platform);
         OpenedProfileFileName = fileName;
