@@ -112,9 +112,9 @@ public static class RuleEvaluator
             var allAuto = last3.All(c => string.Equals(c.Trigger, CleanupTriggers.Auto, StringComparison.OrdinalIgnoreCase));
             // Each freed amount must be under 0.5% of total memory of the newest sample; e.g. with
             // 16 GiB, under about 82 MiB.
-            var allBelow200 = last3.All(c => (Int128)c.FreedBytes * 200 < latestSample.TotalBytes);
+            var allBelowHalfPercent = last3.All(c => (Int128)c.FreedBytes * 200 < latestSample.TotalBytes);
 
-            if (allAuto && allBelow200)
+            if (allAuto && allBelowHalfPercent)
             {
                 var restWindow = TimeSpan.FromMinutes(LowEffectRestMinutes);
                 var latestOfLast3 = last3[^1];
@@ -223,10 +223,10 @@ public static class RuleEvaluator
         // No gap may exceed a fifth of the window; e.g. for 10 minutes every gap, including from
         // window start and up to now, must be at most 2 minutes. This way a few old samples cannot
         // stand for the whole duration.
-        var maxGapTicks = (Int128)window.Ticks;
+        var windowTicks = (Int128)window.Ticks;
 
         // First gap: window start to first sample.
-        if ((Int128)(validInClosedWindow[0].Timestamp - windowStart).Ticks * 5 > maxGapTicks)
+        if ((Int128)(validInClosedWindow[0].Timestamp - windowStart).Ticks * 5 > windowTicks)
         {
             return false;
         }
@@ -234,14 +234,14 @@ public static class RuleEvaluator
         // Between consecutive samples.
         for (var i = 1; i < validInClosedWindow.Count; i++)
         {
-            if ((Int128)(validInClosedWindow[i].Timestamp - validInClosedWindow[i - 1].Timestamp).Ticks * 5 > maxGapTicks)
+            if ((Int128)(validInClosedWindow[i].Timestamp - validInClosedWindow[i - 1].Timestamp).Ticks * 5 > windowTicks)
             {
                 return false;
             }
         }
 
         // Last sample to now gap.
-        if ((Int128)(now - validInClosedWindow[^1].Timestamp).Ticks * 5 > maxGapTicks)
+        if ((Int128)(now - validInClosedWindow[^1].Timestamp).Ticks * 5 > windowTicks)
         {
             return false;
         }

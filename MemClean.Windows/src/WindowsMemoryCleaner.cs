@@ -246,12 +246,12 @@ public sealed class WindowsMemoryCleaner(WindowsMemoryMonitor monitor)
         // Action names are matched case-insensitively and unknown names are ignored.
         if (requestedActions.Contains(CleanupActionNames.CloseApps, StringComparer.OrdinalIgnoreCase))
         {
-            var (closed, closeFailures, usedForceKill) = await CloseSelectedAppsAsync(
+            var (closeTargets, closeFailures, usedForceKill) = await CloseSelectedAppsAsync(
                 running, autoCleanApps, currentPid, fgPid, fgExe, userExcludedExes, isAdmin, cancellationToken);
             executedActions.Add(CleanupActionNames.CloseApps);
             if (usedForceKill) executedActions.Add(CleanupActionNames.ForceCloseApps);
             // Close targets and trim targets are added together, so one process can count twice.
-            totalTargets += closed;
+            totalTargets += closeTargets;
             failureItems.AddRange(closeFailures);
         }
 
@@ -376,7 +376,7 @@ public sealed class WindowsMemoryCleaner(WindowsMemoryMonitor monitor)
 
     // ── 설정된 앱 이름으로 정확한 프로세스 종료 ──────────────────
 
-    private static async Task<(int kills, List<CleanupFailureItem> failures, bool usedForceKill)> CloseSelectedAppsAsync(
+    private static async Task<(int targets, List<CleanupFailureItem> failures, bool usedForceKill)> CloseSelectedAppsAsync(
         IReadOnlyList<ProcessInstanceMetric> running,
         IReadOnlyList<AutoCleanTargetApp> configuredApps,
         int currentPid,
@@ -410,8 +410,8 @@ public sealed class WindowsMemoryCleaner(WindowsMemoryMonitor monitor)
             if (!ProcessSafetyPolicy.CanCloseProcess(procInfo.Pid, procInfo.ExeName, currentPid, fgPid, fgExe, userExcludedExes)) continue;
 
             targets++;
-            var (closed, kills) = await TryCloseSingleProcessDetailedAsync(procInfo.Pid, appTarget.ForceKill, cancellationToken);
-            if (kills) forceKilled = true;
+            var (closed, usedForceKill) = await TryCloseSingleProcessDetailedAsync(procInfo.Pid, appTarget.ForceKill, cancellationToken);
+            if (usedForceKill) forceKilled = true;
             if (closed) continue;
             // 닫기에 실패한 대상은 질의 핸들 프로브로 종료 여부와 보호 여부를 먼저 확인하고,
             // 아직 살아 있으면 종료 권한으로 열어 원인을 분류한다.

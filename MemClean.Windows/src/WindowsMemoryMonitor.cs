@@ -95,11 +95,11 @@ public sealed class WindowsMemoryMonitor : IDisposable
             {
                 // Standby is reported only when all three standby sub-lists read successfully,
                 // because a partial sum would understate it.
-                var r = ReadCounterLarge(_cntStandbyReserve);
-                var n = ReadCounterLarge(_cntStandbyNormal);
-                var c = ReadCounterLarge(_cntStandbyCore);
-                if (r.HasValue && n.HasValue && c.HasValue)
-                    standby = r.Value + n.Value + c.Value;
+                var reserve = ReadCounterLarge(_cntStandbyReserve);
+                var normal = ReadCounterLarge(_cntStandbyNormal);
+                var core = ReadCounterLarge(_cntStandbyCore);
+                if (reserve.HasValue && normal.HasValue && core.HasValue)
+                    standby = reserve.Value + normal.Value + core.Value;
 
                 modified = ReadCounterLarge(_cntModified);
                 freeZero = ReadCounterLarge(_cntFreeZero);

@@ -584,11 +584,11 @@ public sealed partial class MainViewModel : ObservableObject, IDisposable
     {
         // With no host PID, or a PID of zero or below, the host's share counts as 0 and only this
         // process is measured.
-        var clickProcessTree = _hostPid is > 0
+        var hostProcessBytes = _hostPid is > 0
             ? WindowsMemoryMonitor.GetProcessPrivateBytes(_hostPid.Value)
             : 0;
         var selfProcessBytes = WindowsMemoryMonitor.GetProcessPrivateBytes(Environment.ProcessId);
-        var summary = SelfMemoryCalculator.Summarize(clickProcessTree, selfProcessBytes);
+        var summary = SelfMemoryCalculator.Summarize(hostProcessBytes, selfProcessBytes);
         LatestSelfMemorySummary = summary;
         SelfMemoryDashboardLine = SelfMemoryCalculator.FormatDashboardLine(summary);
         SelfMemoryDashboardDetail = SelfMemoryCalculator.FormatDashboardDetail(summary);
@@ -822,7 +822,7 @@ public sealed partial class MainViewModel : ObservableObject, IDisposable
                 }
             }
 
-            var sample = g.Pids ?? Array.Empty<int>();
+            var pids = g.Pids ?? Array.Empty<int>();
             var excluded = ProcessSafetyPolicy.IsExcludedByUser(g.Key, _settings.ExcludedExes);
             // Names are compared by normalised executable stem, so "foo" and "foo.exe" count as
             // the same app.
@@ -831,7 +831,7 @@ public sealed partial class MainViewModel : ObservableObject, IDisposable
                 ProcessSafetyPolicy.NormalizeExeStem(g.Key),
                 StringComparison.OrdinalIgnoreCase));
 
-            var skipReason = ProcessSafetyPolicy.GetGroupTrimSkipReason(g.Key, sample, currentPid, fgPid, _settings.ExcludedExes);
+            var skipReason = ProcessSafetyPolicy.GetGroupTrimSkipReason(g.Key, pids, currentPid, fgPid, _settings.ExcludedExes);
 
             return new ProcessGroupRowViewModel
             {
@@ -847,7 +847,7 @@ public sealed partial class MainViewModel : ObservableObject, IDisposable
                 IsProtectedFromClose = ProcessSafetyPolicy.IsNeverCloseProcess(g.Key),
                 TrimSkipReason = skipReason,
                 SampleExecutablePath = g.SampleExecutablePath,
-                Pids = sample,
+                Pids = pids,
             };
         });
 
@@ -1472,22 +1472,22 @@ public sealed partial class MainViewModel : ObservableObject, IDisposable
 
         if (systemSamples.Count > 0)
         {
-            var fromHourCandidate = systemSamples[0].Timestamp;
-            var toHourCandidate = systemSamples[^1].Timestamp;
+            var firstSampleTime = systemSamples[0].Timestamp;
+            var lastSampleTime = systemSamples[^1].Timestamp;
             // The declared range is used only if it contains the samples. Otherwise the chart is
             // bounded by the actual first and last timestamps.
-            var fromHour = doc.Range.From != default && doc.Range.From <= fromHourCandidate
+            var chartFrom = doc.Range.From != default && doc.Range.From <= firstSampleTime
                 ? doc.Range.From
-                : fromHourCandidate;
-            var toHour = doc.Range.To != default && doc.Range.To >= toHourCandidate
+                : firstSampleTime;
+            var chartTo = doc.Range.To != default && doc.Range.To >= lastSampleTime
                 ? doc.Range.To
-                : toHourCandidate;
-            OpenedProfileChartStart = fromHour;
-            OpenedProfileChartEnd = toHour;
+                : lastSampleTime;
+            OpenedProfileChartStart = chartFrom;
+            OpenedProfileChartEnd = chartTo;
             var minUsed = systemSamples.Min(s => s.UsedPercent);
             var maxUsed = systemSamples.Max(s => s.UsedPercent);
             var lastUsed = systemSamples[^1].UsedPercent;
-            var rangeTitle = $"{fromHour:yyyy-MM-dd HH:mm:ss} ~ {toHour:HH:mm:ss}";
+            var rangeTitle = $"{chartFrom:yyyy-MM-dd HH:mm:ss} ~ {chartTo:HH:mm:ss}";
             OpenedProfileChartTitle = UiText.FormatProfileChartTitle(rangeTitle, platformLower == "ios");
             OpenedProfileChartSubtitle = UiText.FormatProfileChartStats(minUsed, maxUsed, lastUsed);
         }
