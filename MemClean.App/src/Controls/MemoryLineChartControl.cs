@@ -176,7 +176,7 @@ public sealed class MemoryLineChartControl : FrameworkElement
             dc.DrawLine(ThresholdPen, new Point(plotRect.Left, yThreshold), new Point(plotRect.Right, yThreshold));
 
             var thresholdLabel = new FormattedText(
-                UiText.FormatChartThreshold((int)System.Math.Round(ThresholdPercent)),
+                UiText.FormatChartThreshold((int)Math.Round(ThresholdPercent)),
                 CultureInfo.CurrentUICulture,
                 FlowDirection.LeftToRight,
                 LabelTypeface,
@@ -184,7 +184,7 @@ public sealed class MemoryLineChartControl : FrameworkElement
                 ThresholdTextBrush,
                 pixelsPerDip);
             // Keeps the label inside the plot when the threshold sits near the top.
-            dc.DrawText(thresholdLabel, new Point(plotRect.Right - thresholdLabel.Width - 6, System.Math.Max(plotRect.Top + 2, yThreshold - thresholdLabel.Height - 2)));
+            dc.DrawText(thresholdLabel, new Point(plotRect.Right - thresholdLabel.Width - 6, Math.Max(plotRect.Top + 2, yThreshold - thresholdLabel.Height - 2)));
         }
 
         TimeSpan duration;
